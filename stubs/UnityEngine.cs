@@ -18,7 +18,6 @@ namespace UnityEngine
         public static GameObject Instantiate(GameObject original, Transform parent)
         {
             GameObject copy = GameObject.Copy(original, parent);
-            copy.name = original.name + "(Clone)";
             if (copy.activeInHierarchy)
                 copy.Enable();
             return copy;
@@ -54,13 +53,11 @@ namespace UnityEngine
             Live.Add(this);
         }
 
-        /// <summary>typeof(RectTransform) among the types makes a UI object; the others are added.</summary>
+        /// <summary>typeof(RectTransform) among the types makes a UI object.</summary>
         public GameObject(string name, params Type[] components) : this()
         {
             this.name = name;
             Add(components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform());
-            foreach (Type type in components.Where(t => !typeof(Transform).IsAssignableFrom(t)))
-                Add((Component)Activator.CreateInstance(type));
         }
 
         public Transform transform => (Transform)Components[0];
