@@ -24,7 +24,7 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
-            GameObject.Live.ToArray()
+            GameObject.Live
                 .Where(g => includeInactive || g.activeInHierarchy)
                 .SelectMany(g => g.Components.OfType<T>())
                 .ToArray();
