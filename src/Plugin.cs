@@ -6,7 +6,7 @@ using Dissonance.Config;
 
 namespace MicControl
 {
-    [BepInPlugin(Guid, "MicControl", Version)]
+    [BepInPlugin(Guid, Name, Version)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "cytedex.miccontrol";
