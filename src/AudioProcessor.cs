@@ -27,11 +27,11 @@ namespace MicControl
         public static void Refresh()
         {
             _gain = Plugin.MicVolume.Value / 100f;
-            int reduction = Plugin.GateThreshold.Value;
+            int threshold = Plugin.GateThreshold.Value;
             // 0 = gate off. 1..100 sweeps the threshold from -70 dBFS up to -25 dBFS.
-            _gateThresholdRms = reduction <= 0
+            _gateThresholdRms = threshold <= 0
                 ? 0f
-                : (float)System.Math.Pow(10, (-70 + 45.0 * (reduction - 1) / 99) / 20);
+                : (float)System.Math.Pow(10, (-70 + 45.0 * (threshold - 1) / 99) / 20);
         }
 
         public static void Process(float[] frame)
