@@ -96,7 +96,7 @@ namespace MicControl
         private static void AddInfoText(SettingsOption template, Transform parent, float step)
         {
             // Depends on AddTestButton having run first; without the button, no note is added.
-            Transform anchor = parent.Find("MicControl_Row_MicTest");
+            Transform anchor = parent.Find(Marker + "MicTest");
             TextMeshProUGUI source = template.transform.parent
                 .GetComponentsInChildren<TextMeshProUGUI>(true)
                 .FirstOrDefault(t => !t.transform.IsChildOf(template.transform));
@@ -195,7 +195,7 @@ namespace MicControl
             GameObject frame = Object.Instantiate(boxFrame.gameObject, parent);
             // Its name starts with Marker, so it also acts as the idempotence check on later
             // OnEnable calls.
-            frame.name = "MicControl_Row_Box";
+            frame.name = Marker + "Box";
             frame.SetActive(true);
             RectTransform rt2 = frame.transform as RectTransform;
             // first cannot be null here, because found is only set after first has been assigned.
