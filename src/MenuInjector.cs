@@ -197,15 +197,15 @@ namespace MicControl
             // OnEnable calls.
             frame.name = Marker + "Box";
             frame.SetActive(true);
-            RectTransform rt2 = frame.transform as RectTransform;
+            RectTransform frameRect = frame.transform as RectTransform;
             // first cannot be null here, because found is only set after first has been assigned.
-            rt2.anchorMin = first.anchorMin; // column-centred like the rows
-            rt2.anchorMax = first.anchorMax;
-            rt2.pivot = new Vector2(0.5f, 0.5f);
-            rt2.localScale = Vector3.one;
-            rt2.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, max.x - min.x);
-            rt2.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, max.y - min.y);
-            rt2.localPosition = new Vector3((min.x + max.x) / 2f, (min.y + max.y) / 2f, 0f);
+            frameRect.anchorMin = first.anchorMin; // column-centred like the rows
+            frameRect.anchorMax = first.anchorMax;
+            frameRect.pivot = new Vector2(0.5f, 0.5f);
+            frameRect.localScale = Vector3.one;
+            frameRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, max.x - min.x);
+            frameRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, max.y - min.y);
+            frameRect.localPosition = new Vector3((min.x + max.x) / 2f, (min.y + max.y) / 2f, 0f);
             // First sibling is drawn first, so the frame renders behind everything else.
             frame.transform.SetAsFirstSibling();
 
