@@ -184,11 +184,12 @@ namespace MicControl
                 return;
 
             float marginX = step * 0.25f;
-            float marginTop = step * 0.2f;
-            // The larger bottom margin leaves room for the note hanging under the button.
-            float marginBottom = step * 0.9f;
-            min -= new Vector2(marginX, marginTop);
-            max += new Vector2(marginX, marginBottom);
+            float marginBottom = step * 0.2f;
+            // y points up, so max.y is the top edge; the larger top margin leaves room for the
+            // heading placed just inside it.
+            float marginTop = step * 0.9f;
+            min -= new Vector2(marginX, marginBottom);
+            max += new Vector2(marginX, marginTop);
             if (sliderRight != null)
                 max.x = sliderRight.Value + marginX;
 
